@@ -43,8 +43,6 @@ namespace TdsServer
     class Spojeni
     {
         const byte DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10;
-        static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
-
         readonly Stream proud;
         readonly string postgres;
         NpgsqlConnection pg;
@@ -160,7 +158,7 @@ namespace TdsServer
                 return;
             }
             odpoved.EnvChange(1, databaze, "");
-            odpoved.Bajt(0xE3); odpoved.U16(8); odpoved.Bajt(7); odpoved.Bajt(5); odpoved.Bajty(Collation); odpoved.Bajt(0);
+            odpoved.Bajt(0xE3); odpoved.U16(8); odpoved.Bajt(7); odpoved.Bajt(5); odpoved.Bajty(TdsHodnoty.Collation); odpoved.Bajt(0);
             odpoved.EnvChange(4, "4096", "4096");
             byte[] program = Encoding.Unicode.GetBytes("TDS stand-in");
             odpoved.Bajt(0xAD); odpoved.U16((ushort)(10 + program.Length));

@@ -72,10 +72,6 @@ namespace TdsServer
                     text.Append('"').Append(sql.Substring(i + 1, konec - i - 1).Replace("\"", "\"\"")).Append('"');
                     i = konec + 1;
                 }
-                else if (c == '-' && i + 1 < sql.Length && sql[i + 1] == '-')
-                {
-                    while (i < sql.Length && sql[i] != '\n') i++;
-                }
                 else if (c == '@' && i + 1 < sql.Length && sql[i + 1] == '@')
                 {
                     int konec = i + 2;

@@ -165,7 +165,8 @@ namespace TdsServer
     /// <summary>Converts values between TDS and PostgreSQL.</summary>
     static class TdsHodnoty
     {
-        static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        /// <summary>SQL_Latin1_General_CP1_CI_AS.</summary>
+        public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
         /// <summary>Parameters go to PostgreSQL as text of unknown type, which it casts to the column's type.</summary>
         public static object NaText(object hodnota)

@@ -53,6 +53,12 @@ namespace SluzbyAplikaci.Tests
             return radky;
         }
 
+        public static void Vyprazdnit(string spojeni, params string[] tabulky)
+        {
+            foreach (string tabulka in tabulky)
+                Proved(spojeni, "DELETE FROM " + tabulka);
+        }
+
         /// <summary>Empties a log file of the program (the same literal path that the program uses) and returns its path.</summary>
         public static string VycistitLog(string cesta)
         {

@@ -16,10 +16,8 @@ namespace SluzbyAplikaci.Tests
 
         private static void Vyprazdnit()
         {
-            foreach (string tabulka in new[] { "iporef", "ipostr", "ipodensmen" })
-                Databaze.Proved(Databaze.Ipo, "DELETE FROM dbo." + tabulka);
-            foreach (string tabulka in new[] { "DPC_Odpracovano", "DPC_Zamestnanec" })
-                Databaze.Proved(Databaze.HrlGlobal, "DELETE FROM " + tabulka);
+            Databaze.Vyprazdnit(Databaze.Ipo, "dbo.iporef", "dbo.ipostr", "dbo.ipodensmen");
+            Databaze.Vyprazdnit(Databaze.HrlGlobal, "DPC_Odpracovano", "DPC_Zamestnanec");
             Databaze.VycistitLog(Log);
         }
 

@@ -10,10 +10,8 @@ namespace SluzbyAplikaci.Tests
 
         private static void Vyprazdnit()
         {
-            foreach (string tabulka in new[] { "Pristupna_strediska", "Pristupne_osoby", "ipostr" })
-                Databaze.Proved(Databaze.Ipo, "DELETE FROM dbo." + tabulka);
-            foreach (string tabulka in new[] { "UzivatelPrirazenaPolozka", "Uzivatel" })
-                Databaze.Proved(Databaze.HrlGlobal, "DELETE FROM " + tabulka);
+            Databaze.Vyprazdnit(Databaze.Ipo, "dbo.Pristupna_strediska", "dbo.Pristupne_osoby", "dbo.ipostr");
+            Databaze.Vyprazdnit(Databaze.HrlGlobal, "UzivatelPrirazenaPolozka", "Uzivatel");
             Databaze.VycistitLog(Log);
         }
 

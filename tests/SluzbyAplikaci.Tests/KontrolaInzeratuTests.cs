@@ -11,8 +11,7 @@ namespace SluzbyAplikaci.Tests
         private static void Pripravit()
         {
             DateTime dnes = DateTime.Now.Date;
-            Databaze.Proved(Databaze.ETrainingQ, "DELETE FROM Inzerat_Inzerat");
-            Databaze.Proved(Databaze.ETrainingQ, "DELETE FROM Matice_Zamestnanec");
+            Databaze.Vyprazdnit(Databaze.ETrainingQ, "Inzerat_Inzerat", "Matice_Zamestnanec");
             string vlozit = "INSERT INTO Inzerat_Inzerat (id, datumOd, datumDo, status, idZam, ukonceno) VALUES (@p0, @p1, @p2, @p3, @p4, 0)";
             Databaze.Proved(Databaze.ETrainingQ, vlozit, 1, dnes.AddDays(-1), dnes.AddDays(30), 1, 10);
             Databaze.Proved(Databaze.ETrainingQ, vlozit, 2, dnes, dnes.AddDays(30), 1, 11);
