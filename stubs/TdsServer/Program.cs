@@ -172,7 +172,10 @@ namespace TdsServer
         {
             int zacatek = BitConverter.ToInt32(data, 0);
             string sql = Encoding.Unicode.GetString(data, zacatek, data.Length - zacatek);
-            Proved(sql, null, odpoved, 0xFD);
+            if (Proved(sql, null, odpoved, 0xFD))
+                odpoved.UkonciDavku();
+            else
+                odpoved.Done(0xFD, DoneError, 0, 0);
         }
 
         void Rpc(byte[] data, TdsZapis odpoved)
@@ -209,7 +212,6 @@ namespace TdsServer
         bool Proved(string sql, IDictionary<string, object> parametry, TdsZapis odpoved, byte tokenDone)
         {
             long posledniPocet = 0;
-            bool neco = false;
             try
             {
                 foreach (Prikaz prikaz in SqlPreklad.Preloz(sql, parametry))
@@ -234,22 +236,12 @@ namespace TdsServer
                             }
                         }
                     }
-                    neco = true;
                 }
             }
             catch (Exception ex) when (ex is NpgsqlException || ex is ArgumentException || ex is NotSupportedException || ex is InvalidCastException)
             {
                 odpoved.Chyba(ex is PostgresException ? 50000 : 137, 16, ex.Message);
-                if (tokenDone == 0xFD)
-                    odpoved.Done(0xFD, DoneError, 0, 0);
                 return false;
-            }
-            if (tokenDone == 0xFD)
-            {
-                if (neco)
-                    odpoved.PosledniDoneBezMore();
-                else
-                    odpoved.Done(0xFD, 0, 0, 0);
             }
             return true;
         }

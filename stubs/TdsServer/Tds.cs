@@ -47,9 +47,14 @@ namespace TdsServer
             Bajty(BitConverter.GetBytes(pocet));
         }
 
-        /// <summary>The last DONE of a batch must not say that more follows.</summary>
-        public void PosledniDoneBezMore()
+        /// <summary>Ends a batch: its last DONE must not say that more follows; a batch that ran nothing gets one DONE.</summary>
+        public void UkonciDavku()
         {
+            if (posledniDone < 0)
+            {
+                Done(0xFD, 0, 0, 0);
+                return;
+            }
             long pozice = data.Position;
             data.Position = posledniDone;
             int status = data.ReadByte();

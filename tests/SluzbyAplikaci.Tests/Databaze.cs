@@ -59,12 +59,11 @@ namespace SluzbyAplikaci.Tests
                 Proved(spojeni, "DELETE FROM " + tabulka);
         }
 
-        /// <summary>Empties a log file of the program (the same literal path that the program uses) and returns its path.</summary>
-        public static string VycistitLog(string cesta)
+        /// <summary>Removes a log file of the program (the same literal path that the program uses).</summary>
+        public static void VycistitLog(string cesta)
         {
             if (File.Exists(cesta))
                 File.Delete(cesta);
-            return cesta;
         }
 
         public static string PrectiLog(string cesta)
