@@ -380,11 +380,11 @@ namespace SluzbyAplikaci.ImportOpravneniTalberel
                             i = i + 364;
                             item.zacatekZuctovacihoObdobi = item.zacatekZuctovacihoObdobi.AddDays(364);
 
-                            // A closed-period record is produced only when the new start lies
-                            // after the first day of the previous month. That means the period
-                            // that has just ended; earlier closed periods are skipped on later
-                            // runs.
-                            if (dneskaniDatum.AddMonths(-1) < item.zacatekZuctovacihoObdobi)
+                            // A closed-period record is produced when the new start lies on or
+                            // after the first day of the previous month, so each period is
+                            // recorded by the run of the month after its successor starts;
+                            // earlier closed periods are skipped on later runs.
+                            if (dneskaniDatum.AddMonths(-1) <= item.zacatekZuctovacihoObdobi)
                             {
                                 OdpracovanoDPC zaznamPomocny = new OdpracovanoDPC();
 

@@ -142,15 +142,19 @@ namespace SluzbyAplikaci.Tests
             Ulozeno("Z4", od, @do, noveObdobi.AddDays(-2), 60);
             for (int i = 1; i <= 10; i++)
                 Ulozeno("Z5", od, @do, noveObdobi.AddDays(-i), 6300);
+            // ZP's second period starts on the first day of the previous month.
+            Ulozeno("ZP", PrvniDenMinule.AddDays(-364), @do, PrvniDenMinule.AddDays(-1), 60);
 
             ImportOpravneniTalberel.Sluzba.ImportDochazky();
 
             var vysledek = Vyhodnoceno();
-            Assert.Equal(4, vysledek.Count);
+            Assert.Equal(6, vysledek.Count);
             Zaznam(vysledek[0], "Z4", od, noveObdobi.AddDays(-1), 1, 2, 1040 - 2, 4);
             Zaznam(vysledek[1], "Z4", noveObdobi, noveObdobi.AddDays(363), 0, 0, 1040, 1);
             Zaznam(vysledek[2], "Z5", od, noveObdobi.AddDays(-1), 735, 1050, -10, 5);
             Zaznam(vysledek[3], "Z5", noveObdobi, noveObdobi.AddDays(363), 0, 0, 1040, 1);
+            Zaznam(vysledek[4], "ZP", PrvniDenMinule.AddDays(-364), PrvniDenMinule.AddDays(-1), 1, 1, 1040 - 1, 4);
+            Zaznam(vysledek[5], "ZP", PrvniDenMinule, PrvniDenMinule.AddDays(363), 0, 0, 1040, 1);
             Assert.Equal(new object[] { 0, "Ukončené zúčtovací období", 1, DBNull.Value }, new[] { vysledek[0][7], vysledek[0][8], vysledek[1][7], vysledek[1][8] });
         }
 
