@@ -7,7 +7,7 @@ CREATE TABLE IF NOT EXISTS Uzivatel (
     oddeleni text,
     kst text,
     email text,
-    posilatEmail boolean NOT NULL DEFAULT false
+    posilatEmail boolean DEFAULT false
 );
 
 CREATE TABLE IF NOT EXISTS UzivatelPrirazenaPolozka (

@@ -83,6 +83,32 @@ namespace SluzbyAplikaci.Tests
         }
 
         [Fact]
+        public void UzivatelSeZavorkouVeJmenuSeNajdeVAdresari()
+        {
+            Vyprazdnit();
+            Adresar.Pridat("fnovak(ext)", "fnovak.ext@corp.example", "Servis");
+            PristupneStredisko("fnovak(ext)", "Nováková", "Františka", "S6", 600, "KST600");
+
+            ImportOpravneniTalberel.Sluzba.ImportOpravneni();
+
+            Assert.Equal(new object[] { "S6", "Servis", "fnovak.ext@corp.example", false }, Uzivatel("fnovak(ext)"));
+        }
+
+        [Fact]
+        public void NecitelnyUzivatelZastaviSrovnaniUzivatelu()
+        {
+            Vyprazdnit();
+            PristupneStredisko("anovak", "Nováková", "Anna", "S1", 100, "KST100");
+            // posilatEmail NULL can't be read as a bool.
+            Databaze.Proved(Databaze.HrlGlobal, "INSERT INTO Uzivatel (ntUser, jmeno, prijmeni, oddeleni, kst, email, posilatEmail) VALUES ('anovak', 'Anna', 'Nováková', 'Účtárna', 'S1', '', NULL)");
+
+            ImportOpravneniTalberel.Sluzba.ImportOpravneni();
+
+            Assert.Single(Databaze.Nacti(Databaze.HrlGlobal, "SELECT ntUser FROM Uzivatel"));
+            Assert.Contains("Neznama chyba", Databaze.PrectiLog(Log));
+        }
+
+        [Fact]
         public void NecitelnyZdrojZastaviImportPredZapisem()
         {
             Vyprazdnit();

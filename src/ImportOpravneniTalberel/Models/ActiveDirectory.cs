@@ -18,12 +18,15 @@ namespace SluzbyAplikaci.ImportOpravneniTalberel.Models
             string prom = "directory.corp.example";
             DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://" + prom);
             DirectorySearcher search = new DirectorySearcher(directoryEntry);
-            string filtr = "sAMAccountName= " + userName;
+            // Filter metacharacters in the name are escaped as in RFC 4515.
+            string filtr = "sAMAccountName= " + userName.Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29").Replace("\0", "\\00");
             search.Filter = filtr;
 
             // Loading only these two attributes keeps the result small. The checks below still
             // guard against an attribute missing on the entry.
             search.PropertiesToLoad.AddRange(new string[] { "Department", "mail" });
+            using (directoryEntry)
+            using (search)
             using (SearchResultCollection results = search.FindAll())
             {
                 //overeni nalezeni k AD

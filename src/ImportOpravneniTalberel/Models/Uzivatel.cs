@@ -71,6 +71,7 @@ namespace SluzbyAplikaci.ImportOpravneniTalberel.Models
                         sw.WriteLine("Chyba mazani prirazenych stredisek");
                         sw.Flush();
                     }
+                    seznam = null;
                 }
                 finally
                 {
