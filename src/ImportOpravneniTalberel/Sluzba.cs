@@ -372,10 +372,11 @@ namespace SluzbyAplikaci.ImportOpravneniTalberel
                     {
                         int i = 364;
                         // Each pass moves the period start by 364 days while the end of the
-                        // current window is at or before the last day of the previous month. For
-                        // example, if platnostOd plus 364 falls before that day, the start moves
-                        // once and pocetPosunuti grows by 1.
-                        while (item.platnostOd.AddDays(i) <= dneskaniDatum.AddDays(-1))
+                        // current window is at or before the last day of the previous month and
+                        // the new start is not after platnostDo. For example, if platnostOd plus
+                        // 364 falls before that day, the start moves once and pocetPosunuti grows
+                        // by 1.
+                        while (item.platnostOd.AddDays(i) <= dneskaniDatum.AddDays(-1) && item.platnostOd.AddDays(i) <= item.platnostDo)
                         {
                             i = i + 364;
                             item.zacatekZuctovacihoObdobi = item.zacatekZuctovacihoObdobi.AddDays(364);

@@ -28,7 +28,7 @@ CREATE TABLE IF NOT EXISTS DPC_Odpracovano (
     prijmeni text,
     jmeno text,
     platnostOd date NOT NULL,
-    platnostDo date NOT NULL,
+    platnostDo date,
     stredisko text,
     den date NOT NULL,
     odpracovano integer NOT NULL,

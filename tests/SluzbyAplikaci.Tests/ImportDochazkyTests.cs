@@ -21,7 +21,7 @@ namespace SluzbyAplikaci.Tests
             Databaze.VycistitLog(Log);
         }
 
-        private static void Ulozeno(string osCislo, DateTime platnostOd, DateTime platnostDo, DateTime den, int minuty)
+        private static void Ulozeno(string osCislo, DateTime platnostOd, DateTime? platnostDo, DateTime den, int minuty)
         {
             Databaze.Proved(Databaze.HrlGlobal, "INSERT INTO DPC_Odpracovano (osCislo, prijmeni, jmeno, platnostOd, platnostDo, stredisko, den, odpracovano, modelDoby) VALUES (@p0, 'Příjmení', 'Jméno', @p1, @p2, 'S10', @p3, @p4, 213)",
                 osCislo, platnostOd, platnostDo, den, minuty);
@@ -156,6 +156,52 @@ namespace SluzbyAplikaci.Tests
             Zaznam(vysledek[4], "ZP", PrvniDenMinule.AddDays(-364), PrvniDenMinule.AddDays(-1), 1, 1, 1040 - 1, 4);
             Zaznam(vysledek[5], "ZP", PrvniDenMinule, PrvniDenMinule.AddDays(363), 0, 0, 1040, 1);
             Assert.Equal(new object[] { 0, "Ukončené zúčtovací období", 1, DBNull.Value }, new[] { vysledek[0][7], vysledek[0][8], vysledek[1][7], vysledek[1][8] });
+        }
+
+        [Fact]
+        public void ObdobiSeNeposouvaZaKonecDohody()
+        {
+            Vyprazdnit();
+            // The agreement ended on the first day of the previous month; a third period would start 10 days later.
+            DateTime od = PrvniDenMinule.AddDays(10 - 728);
+            Ulozeno("K1", od, PrvniDenMinule, PrvniDenMinule.AddDays(-300), 60);
+
+            ImportOpravneniTalberel.Sluzba.ImportDochazky();
+
+            var vysledek = Vyhodnoceno();
+            Assert.Single(vysledek);
+            Zaznam(vysledek[0], "K1", od.AddDays(364), PrvniDenMinule, 1, 1, Math.Round(355 * 20 / 7.0 - 1, 1), 1);
+        }
+
+        [Fact]
+        public void ChybaCteniPriVyhodnoceniSeZapiseANicNezapise()
+        {
+            Vyprazdnit();
+            DateTime od = PrvniDen.AddDays(-100), @do = PrvniDen.AddDays(200);
+            // The day without an end date can't be read, so the days after it would be left out.
+            Ulozeno("N1", od, @do, PosledniDenMinule.AddDays(-30), 60);
+            Ulozeno("N1", od, null, PosledniDenMinule.AddDays(-20), 60);
+            Ulozeno("N1", od, @do, PosledniDenMinule.AddDays(-10), 60);
+
+            ImportOpravneniTalberel.Sluzba.ImportDochazky();
+
+            Assert.Equal(0, Pocet("DPC_Zamestnanec"));
+            Assert.Contains("Chyba ve vypoctu prumeru", Databaze.PrectiLog(Log));
+
+            // Without DPC_Zamestnanec the agreements themselves can't be read.
+            Databaze.Proved(Databaze.HrlGlobal, "DELETE FROM DPC_Odpracovano WHERE platnostDo IS NULL");
+            Databaze.VycistitLog(Log);
+            Databaze.Proved(Databaze.HrlGlobal, "ALTER TABLE DPC_Zamestnanec RENAME TO DPC_Zamestnanec_jinde");
+            try
+            {
+                ImportOpravneniTalberel.Sluzba.ImportDochazky();
+            }
+            finally
+            {
+                Databaze.Proved(Databaze.HrlGlobal, "ALTER TABLE DPC_Zamestnanec_jinde RENAME TO DPC_Zamestnanec");
+            }
+
+            Assert.Contains("Chyba ve vypoctu prumeru", Databaze.PrectiLog(Log));
         }
 
         [Fact]

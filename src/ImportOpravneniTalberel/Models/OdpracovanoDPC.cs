@@ -216,6 +216,7 @@ namespace SluzbyAplikaci.ImportOpravneniTalberel.Models
                         sw.WriteLine("Chyba nacteni odpracovano DPC lidi");
                         sw.Flush();
                     }
+                    seznam = null;
                 }
                 finally
                 {
@@ -280,6 +281,7 @@ namespace SluzbyAplikaci.ImportOpravneniTalberel.Models
                         sw.WriteLine("Chyba nacteni DPC lidi");
                         sw.Flush();
                     }
+                    seznam = null;
                 }
                 finally
                 {
