@@ -59,6 +59,24 @@ namespace SluzbyAplikaci.Tests
                 Proved(spojeni, "DELETE FROM " + tabulka);
         }
 
+        /// <summary>
+        /// Runs a job while the table is renamed to tabulka_jinde, so that the job's queries of it
+        /// fail; the table gets its name back afterwards.
+        /// </summary>
+        public static void BezTabulky(string spojeni, string tabulka, Action beh)
+        {
+            string jmeno = tabulka.Substring(tabulka.LastIndexOf('.') + 1);
+            Proved(spojeni, "ALTER TABLE " + tabulka + " RENAME TO " + jmeno + "_jinde");
+            try
+            {
+                beh();
+            }
+            finally
+            {
+                Proved(spojeni, "ALTER TABLE " + tabulka + "_jinde RENAME TO " + jmeno);
+            }
+        }
+
         /// <summary>Removes a log file of the program (the same literal path that the program uses).</summary>
         public static void VycistitLog(string cesta)
         {

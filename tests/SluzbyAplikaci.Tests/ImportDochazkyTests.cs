@@ -191,15 +191,7 @@ namespace SluzbyAplikaci.Tests
             // Without DPC_Zamestnanec the agreements themselves can't be read.
             Databaze.Proved(Databaze.HrlGlobal, "DELETE FROM DPC_Odpracovano WHERE platnostDo IS NULL");
             Databaze.VycistitLog(Log);
-            Databaze.Proved(Databaze.HrlGlobal, "ALTER TABLE DPC_Zamestnanec RENAME TO DPC_Zamestnanec_jinde");
-            try
-            {
-                ImportOpravneniTalberel.Sluzba.ImportDochazky();
-            }
-            finally
-            {
-                Databaze.Proved(Databaze.HrlGlobal, "ALTER TABLE DPC_Zamestnanec_jinde RENAME TO DPC_Zamestnanec");
-            }
+            Databaze.BezTabulky(Databaze.HrlGlobal, "DPC_Zamestnanec", ImportOpravneniTalberel.Sluzba.ImportDochazky);
 
             Assert.Contains("Chyba ve vypoctu prumeru", Databaze.PrectiLog(Log));
         }
@@ -210,15 +202,7 @@ namespace SluzbyAplikaci.Tests
             Vyprazdnit();
             DateTime od = PrvniDen.AddDays(-100), @do = PrvniDen.AddDays(200);
             Ulozeno("A1", od, @do, PosledniDenMinule, 240);
-            Databaze.Proved(Databaze.Ipo, "ALTER TABLE dbo.iporef RENAME TO iporef_jinde");
-            try
-            {
-                ImportOpravneniTalberel.Sluzba.ImportDochazky();
-            }
-            finally
-            {
-                Databaze.Proved(Databaze.Ipo, "ALTER TABLE dbo.iporef_jinde RENAME TO iporef");
-            }
+            Databaze.BezTabulky(Databaze.Ipo, "dbo.iporef", ImportOpravneniTalberel.Sluzba.ImportDochazky);
 
             Assert.Contains("Chyba v naceteni z TALBEREL", Databaze.PrectiLog(Log));
             Assert.Equal(1, Pocet("DPC_Odpracovano"));

@@ -115,15 +115,7 @@ namespace SluzbyAplikaci.Tests
             PristupneStredisko("anovak", "Nováková", "Anna", "S1", 100, "KST100");
             UlozenaPolozka("dodchod", "Odešlý", "S4", "5555", "-", null, true);
             UlozenyUzivatel("dodchod", "S4", "Sklad");
-            Databaze.Proved(Databaze.Ipo, "ALTER TABLE dbo.Pristupne_osoby RENAME TO Pristupne_osoby_jinde");
-            try
-            {
-                ImportOpravneniTalberel.Sluzba.ImportOpravneni();
-            }
-            finally
-            {
-                Databaze.Proved(Databaze.Ipo, "ALTER TABLE dbo.Pristupne_osoby_jinde RENAME TO Pristupne_osoby");
-            }
+            Databaze.BezTabulky(Databaze.Ipo, "dbo.Pristupne_osoby", ImportOpravneniTalberel.Sluzba.ImportOpravneni);
 
             Assert.Single(Databaze.Nacti(Databaze.HrlGlobal, "SELECT ntUser FROM UzivatelPrirazenaPolozka"));
             Assert.Equal("dodchod", Databaze.Nacti(Databaze.HrlGlobal, "SELECT ntUser FROM Uzivatel").Single()[0]);

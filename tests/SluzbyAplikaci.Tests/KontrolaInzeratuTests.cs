@@ -44,15 +44,7 @@ namespace SluzbyAplikaci.Tests
         {
             Pripravit();
             Databaze.VycistitLog(Log);
-            Databaze.Proved(Databaze.ETrainingQ, "ALTER TABLE Matice_Zamestnanec RENAME TO Matice_Zamestnanec_jinde");
-            try
-            {
-                ALSADEX.Sluzba.KontrolaInzeratu();
-            }
-            finally
-            {
-                Databaze.Proved(Databaze.ETrainingQ, "ALTER TABLE Matice_Zamestnanec_jinde RENAME TO Matice_Zamestnanec");
-            }
+            Databaze.BezTabulky(Databaze.ETrainingQ, "Matice_Zamestnanec", ALSADEX.Sluzba.KontrolaInzeratu);
 
             Assert.Equal(new[] { 1, 3, 5 }, Ukoncene());
             string log = Databaze.PrectiLog(Log);
